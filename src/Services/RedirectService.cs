@@ -115,8 +115,6 @@ namespace RedirectionManager.Core.Services
                 direction = Direction.Descending;
             }
 
-            // Priority is not a sort option here, so asking for it returns matches in cached
-            // order.
             if (orderField == "name")
             {
                 searchResults = searchResults.OrderBy(r => r.Name, direction).ToList();
@@ -133,6 +131,10 @@ namespace RedirectionManager.Core.Services
             {
                 searchResults = searchResults.OrderBy(r => r.Destination, direction).ToList();
             }
+            else if (orderField == "priority")
+            {
+                searchResults = searchResults.OrderBy(r => r.Priority, direction).ToList();
+            }
 
             results.CurrentPage = pageNumber;
             results.SetSize = setSize;
@@ -147,7 +149,7 @@ namespace RedirectionManager.Core.Services
         {
             try
             {
-                // All rules are cached under one key for an hour. Insert, Update and Delete(int[])
+                // All rules are cached under one key for an hour. Insert, Update and both Deletes
                 // refresh it through the distributed cache so every server reloads from the table.
                 var cacheResult = _runtimeCache.GetCacheItem("RedirectionManager.AllRedirects", () =>
                 {
@@ -229,13 +231,13 @@ namespace RedirectionManager.Core.Services
         /// <inheritdoc />
         public void Delete(int recordId)
         {
-            // Unlike the array overload, this delete sends no cache refresh, so the removed rule
-            // stays in the cached list until it expires or another change refreshes it.
             using (var scope = _scopeProvider.CreateScope())
             {
                 scope.Database.Delete<Redirect>(recordId);
                 scope.Complete();
             }
+
+            _distributedCache.RefreshAll(Guid.Parse("93552f6b-ddc9-42d8-8490-6b642a6e5598"));
         }
 
         /// <inheritdoc />
