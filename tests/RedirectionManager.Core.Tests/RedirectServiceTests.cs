@@ -62,10 +62,11 @@ namespace RedirectionManager.Core.Tests
             Assert.Equal(2, Query<long>("SELECT COUNT(*) FROM information_schema.columns WHERE table_name = 'redirectManagerRedirects' AND character_maximum_length = 4000").Single());
 
             Sql("UPDATE \"redirectManagerRedirects\" SET \"priority\" = 5, \"ignoreQuery\" = true WHERE \"name\" = 'A'");
-            var rows = Query<string>("SELECT concat_ws(' ', \"id\", \"name\", \"source\", \"destination\", \"ignoreQuery\", \"priority\") FROM \"redirectManagerRedirects\" ORDER BY \"id\"");
+            const string ReadRows = "SELECT concat_ws(' ', \"id\", \"name\", \"source\", \"destination\", \"ignoreQuery\", \"priority\") FROM \"redirectManagerRedirects\" ORDER BY \"id\"";
+            var rows = Query<string>(ReadRows);
             Start(dropTable: false);
 
-            Assert.Equal(rows, Query<string>("SELECT concat_ws(' ', \"id\", \"name\", \"source\", \"destination\", \"ignoreQuery\", \"priority\") FROM \"redirectManagerRedirects\" ORDER BY \"id\""));
+            Assert.Equal(rows, Query<string>(ReadRows));
         }
 
         [Fact]
