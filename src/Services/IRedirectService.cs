@@ -58,7 +58,7 @@ namespace RedirectionManager.Core.Services
         Redirect Update(int redirectId, Redirect record);
 
         /// <summary>
-        /// Deletes a rule.
+        /// Deletes a rule and refreshes the cached rules.
         /// </summary>
         /// <param name="recordId">The rule's id.</param>
         void Delete(int recordId);
