@@ -105,9 +105,9 @@ namespace RedirectionManager.Core.Services
             // Every rule whose name, source or destination contains the search text, ignoring
             // case, is kept. The full match count is taken before paging.
             var searchResults = GetAll().Where(redirect =>
-                redirect.Name.InvariantContains(searchTerms)
-                || redirect.Source.InvariantContains(searchTerms)
-                || redirect.Destination.InvariantContains(searchTerms)).ToList();
+                redirect.Name?.InvariantContains(searchTerms) == true
+                || redirect.Source?.InvariantContains(searchTerms) == true
+                || redirect.Destination?.InvariantContains(searchTerms) == true).ToList();
 
             Direction direction = Direction.Ascending;
             if (orderDirection == "desc")
