@@ -151,7 +151,7 @@ namespace RedirectionManager.Core.Services
             {
                 // All rules are cached under one key for an hour. Insert, Update and both Deletes
                 // refresh it through the distributed cache so every server reloads from the table.
-                var cacheResult = _runtimeCache.GetCacheItem("RedirectionManager.AllRedirects", () =>
+                return _runtimeCache.GetCacheItem("RedirectionManager.AllRedirects", () =>
                 {
                     using (var scope = _scopeProvider.CreateScope())
                     {
@@ -169,8 +169,6 @@ namespace RedirectionManager.Core.Services
                             .Fetch<Redirect>(sql);
                     }
                 }, cacheTimeout) ?? new List<Redirect>();
-
-                return cacheResult;
             }
             catch (Exception)
             {
